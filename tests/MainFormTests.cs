@@ -1,0 +1,163 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// The forms share UDP port 20000, Settings.txt and the photo folders, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Monitor.Tests
+{
+	public class MainFormTests
+	{
+		/// <summary>Opens the program's window as Main does, with no saved settings.</summary>
+		static MainForm Open()
+		{
+			File.Delete("Settings.txt");
+			MainForm form = new MainForm();
+			form.Show();
+			return form;
+		}
+
+		internal static T Find<T>(Form form, string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, true)[0];
+		}
+
+		/// <summary>Runs the action, closing each message box it opens; returns how many it closed.</summary>
+		internal static int CloseDialogs(Action action)
+		{
+			int closed = 0;
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 50;
+			timer.Tick += delegate
+			{
+				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm)).ToArray())
+				{
+					dialog.Close();
+					closed++;
+				}
+			};
+			timer.Start();
+			action();
+			timer.Dispose();
+			return closed;
+		}
+
+		/// <summary>Keeps the window's messages going until the condition holds, for 10 seconds at most.</summary>
+		internal static void WaitFor(Func<bool> condition)
+		{
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while (!condition() && DateTime.Now < end)
+			{
+				Application.DoEvents();
+				Thread.Sleep(10);
+			}
+			Assert.True(condition());
+		}
+
+		/// <summary>A socket where the camera stand-in sits: Server:Port as App.config sets them.</summary>
+		static Socket Camera()
+		{
+			Socket camera = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			camera.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+			camera.ReceiveTimeout = 5000;
+			camera.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 20000));
+			return camera;
+		}
+
+		static string LastLog(MainForm form)
+		{
+			ListBox log = Find<ListBox>(form, "lbLog");
+			return log.Items.Count == 0 ? "" : (string)log.Items[log.Items.Count - 1];
+		}
+
+		[Fact]
+		public void StartShowsTheConfiguredServerAndFilter()
+		{
+			MainForm form = Open();
+			Assert.True(form.Visible);
+			Assert.Equal("127.0.0.2", Find<TextBox>(form, "tbIp").Text);
+			Assert.Equal("1/2 Pixel Shift", Find<ComboBox>(form, "cbFilter").Text);
+			form.Close();
+		}
+
+		[Fact]
+		public void AdvancedControlsShowAndHideTheServerBarAndLog()
+		{
+			MainForm form = Open();
+			CheckBox advanced = Find<CheckBox>(form, "cbAdvanced");
+			advanced.Checked = true;
+			Assert.True(Find<Panel>(form, "pnTop").Visible && Find<Panel>(form, "pnBottom").Visible);
+			advanced.Checked = false;
+			Assert.False(Find<Panel>(form, "pnTop").Visible || Find<Panel>(form, "pnBottom").Visible);
+			form.Close();
+		}
+
+		[Fact]
+		public void SendSendsTheTypedBytesToTheServer()
+		{
+			using (Socket camera = Camera())
+			{
+				MainForm form = Open();
+				Find<CheckBox>(form, "cbAdvanced").Checked = true;
+				Find<TextBox>(form, "tbSend").Text = "01 02 \"AB\"";
+				Find<Button>(form, "btSend").PerformClick();
+
+				byte[] received = new byte[16];
+				int count = camera.Receive(received);
+				Assert.Equal(new byte[] { 1, 2, 0x41, 0x42 }, received.Take(count));
+				Assert.Equal("Sent 4 bytes", LastLog(form));
+				form.Close();
+			}
+		}
+
+		[Fact]
+		public void SettingsAreSavedOnCloseAndLoadedByTheNextForm()
+		{
+			MainForm form = Open();
+			Find<TextBox>(form, "tbIp").Text = "127.0.0.3";
+			Find<TextBox>(form, "tbPort").Text = "20001";
+			Find<CheckBox>(form, "cbAdvanced").Checked = true;
+			Find<TextBox>(form, "tbSend").Text = "41\r\n42";
+			form.Close();
+
+			form = new MainForm();
+			Assert.Equal("127.0.0.3", Find<TextBox>(form, "tbIp").Text);
+			Assert.Equal("20001", Find<TextBox>(form, "tbPort").Text);
+			Assert.True(Find<CheckBox>(form, "cbAdvanced").Checked);
+			Assert.Equal("41\r\n42", Find<TextBox>(form, "tbSend").Text);
+			form.Dispose();
+
+			// Lines read before the one that fails to parse are kept; the rest keep their defaults.
+			File.WriteAllText("Settings.txt", "127.0.0.4\n20000\nwide\n");
+			Assert.Equal(1, CloseDialogs(() => form = new MainForm()));
+			Assert.Equal("127.0.0.4", Find<TextBox>(form, "tbIp").Text);
+			Assert.False(Find<CheckBox>(form, "cbAdvanced").Checked);
+			Assert.StartsWith("00 00 12 00", Find<TextBox>(form, "tbSend").Text);
+			form.Dispose();
+		}
+
+		[Fact]
+		public void SizeScalesThePictureAndRefusesANonNumber()
+		{
+			MainForm form = Open();
+			ComboBox size = Find<ComboBox>(form, "cbSize");
+			size.SelectedIndex = size.Items.IndexOf("200%");
+			PictureBox screen = Find<PictureBox>(form, "pbScreen");
+			Assert.Equal(640, screen.Width);
+			Assert.Equal(480, screen.Height);
+
+			size.Text = "big";
+			bool valid = true;
+			Assert.Equal(1, CloseDialogs(() => valid = form.ValidateChildren()));
+			Assert.False(valid);
+			size.Text = "100%";
+			form.Close();
+		}
+	}
+}
