@@ -411,7 +411,7 @@ namespace Monitor
 			}
 
 			bitmapData = 
-				bitmap.LockBits( bounds, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb );
+				bitmap.LockBits( bounds, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb );
                 
 			pBase = (byte*) bitmapData.Scan0.ToPointer();
 		}

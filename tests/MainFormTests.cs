@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -68,6 +69,29 @@ namespace Monitor.Tests
 			camera.ReceiveTimeout = 5000;
 			camera.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 20000));
 			return camera;
+		}
+
+		/// <summary>Sends a frame to the monitor as the camera does: each datagram holds a 4-byte
+		/// offset, then the frame's bytes from there.</summary>
+		static void SendFrame(int port, byte[] frame)
+		{
+			using (UdpClient camera = new UdpClient())
+				for (int off = 0; off < frame.Length; off += 4800)
+				{
+					SendChunk(camera, port, off, frame.Skip(off).Take(4800).ToArray());
+					Thread.Sleep(1); // paced as the camera is, within the monitor's receive buffer
+				}
+		}
+
+		static void SendChunk(UdpClient camera, int port, int off, byte[] bytes)
+		{
+			byte[] chunk = BitConverter.GetBytes(off).Concat(bytes).ToArray();
+			camera.Send(chunk, chunk.Length, new IPEndPoint(IPAddress.Loopback, port));
+		}
+
+		static void AssertPixel(Image image, int x, int y, int red, int green, int blue)
+		{
+			Assert.Equal(Color.FromArgb(red, green, blue).ToArgb(), ((Bitmap)image).GetPixel(x, y).ToArgb());
 		}
 
 		static string LastLog(MainForm form)
@@ -157,6 +181,65 @@ namespace Monitor.Tests
 			Assert.Equal(1, CloseDialogs(() => valid = form.ValidateChildren()));
 			Assert.False(valid);
 			size.Text = "100%";
+			form.Close();
+		}
+
+		[Fact]
+		public void AFrameSentInChunksIsShownAndAChunkPastItsEndIsDropped()
+		{
+			MainForm form = Open();
+			Find<ComboBox>(form, "cbFilter").SelectedIndex = 0; // No Processing
+			PictureBox screen = Find<PictureBox>(form, "pbScreen");
+			byte[] frame = Enumerable.Range(0, 320 * 240).Select(i => (byte)(i * 7)).ToArray();
+			SendFrame(20000, frame);
+			WaitFor(() => screen.Image != null);
+			AssertPixel(screen.Image, 0, 0, frame[0], 0, 0);
+			AssertPixel(screen.Image, 1, 0, 0, frame[1], 0);
+			AssertPixel(screen.Image, 101, 121, 0, 0, frame[121 * 320 + 101]);
+
+			Image shown = screen.Image;
+			using (UdpClient camera = new UdpClient())
+			{
+				SendChunk(camera, 20000, 76000, Enumerable.Repeat((byte)0xEE, 801).ToArray());
+				SendChunk(camera, 20000, 76000, frame.Skip(76000).ToArray());
+			}
+			WaitFor(() => screen.Image != shown);
+			AssertPixel(screen.Image, 319, 239, 0, 0, frame[76799]);
+			form.Close();
+		}
+
+		[Fact]
+		public void StartRequestsFramesFromTheServerAndStopEndsThem()
+		{
+			using (Socket camera = Camera())
+			{
+				MainForm form = Open();
+				Button start = Find<Button>(form, "btStart");
+				byte[] received = new byte[16];
+				start.PerformClick();
+				Assert.Equal(new byte[] { 0 }, received.Take(camera.Receive(received)));
+				Assert.Equal(new byte[] { 0 }, received.Take(camera.Receive(received)));
+				Assert.StartsWith("Started at", LastLog(form));
+				Assert.True(Find<Button>(form, "btCapture").Enabled);
+
+				start.PerformClick();
+				Assert.Equal(new byte[] { 1 }, received.Take(camera.Receive(received)));
+				Assert.StartsWith("Stoped at", LastLog(form));
+				form.Close();
+			}
+		}
+
+		[Fact]
+		public void ListenTakesFramesOnTheTypedPort()
+		{
+			MainForm form = Open();
+			Find<CheckBox>(form, "cbAdvanced").Checked = true;
+			Find<TextBox>(form, "tbPort").Text = "20005";
+			Find<Button>(form, "btListen").PerformClick();
+			PictureBox screen = Find<PictureBox>(form, "pbScreen");
+			SendFrame(20005, Enumerable.Repeat((byte)128, 320 * 240).ToArray());
+			WaitFor(() => screen.Image != null);
+			AssertPixel(screen.Image, 5, 5, 128, 128, 128); // through 1/2 Pixel Shift
 			form.Close();
 		}
 	}
