@@ -101,6 +101,12 @@ namespace Monitor
 
 		private void AddLog(string text)
 		{
+			// The receive and timer threads log too, so the list box is changed on the window's thread.
+			if (InvokeRequired)
+			{
+				BeginInvoke(new Action<string>(AddLog), text);
+				return;
+			}
 			if (lbLog.Items.Count == MaxLogs) // Prevent infinite growth
 				lbLog.Items.RemoveAt(0);
 			lbLog.Items.Add(text);
@@ -511,6 +517,11 @@ namespace Monitor
 
 		void UpdateTodaysVisitorNumber()
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new MethodInvoker(UpdateTodaysVisitorNumber));
+				return;
+			}
 			llTodaysVisitors.Text =
 				"Today's Visitors ("+
 				(Directory.Exists(TodaysVisitorFolder)?

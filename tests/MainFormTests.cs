@@ -24,6 +24,17 @@ namespace Monitor.Tests
 			return form;
 		}
 
+		/// <summary>Opens the window and, as Advanced Controls let a user do, listens on a port of the
+		/// test's own: a closed form keeps port 20000 bound, and may be the one that gets its datagrams.</summary>
+		static MainForm Listen(int port)
+		{
+			MainForm form = Open();
+			Find<CheckBox>(form, "cbAdvanced").Checked = true;
+			Find<TextBox>(form, "tbPort").Text = port.ToString();
+			Find<Button>(form, "btListen").PerformClick();
+			return form;
+		}
+
 		internal static T Find<T>(Form form, string name) where T : Control
 		{
 			return (T)form.Controls.Find(name, true)[0];
@@ -185,13 +196,13 @@ namespace Monitor.Tests
 		}
 
 		[Fact]
-		public void AFrameSentInChunksIsShownAndAChunkPastItsEndIsDropped()
+		public void AFrameSentInChunksToTheListenedPortIsShownAndAChunkPastItsEndIsDropped()
 		{
-			MainForm form = Open();
+			MainForm form = Listen(20003);
 			Find<ComboBox>(form, "cbFilter").SelectedIndex = 0; // No Processing
 			PictureBox screen = Find<PictureBox>(form, "pbScreen");
 			byte[] frame = Enumerable.Range(0, 320 * 240).Select(i => (byte)(i * 7)).ToArray();
-			SendFrame(20000, frame);
+			SendFrame(20003, frame);
 			WaitFor(() => screen.Image != null);
 			AssertPixel(screen.Image, 0, 0, frame[0], 0, 0);
 			AssertPixel(screen.Image, 1, 0, 0, frame[1], 0);
@@ -200,8 +211,8 @@ namespace Monitor.Tests
 			Image shown = screen.Image;
 			using (UdpClient camera = new UdpClient())
 			{
-				SendChunk(camera, 20000, 76000, Enumerable.Repeat((byte)0xEE, 801).ToArray());
-				SendChunk(camera, 20000, 76000, frame.Skip(76000).ToArray());
+				SendChunk(camera, 20003, 76000, Enumerable.Repeat((byte)0xEE, 801).ToArray());
+				SendChunk(camera, 20003, 76000, frame.Skip(76000).ToArray());
 			}
 			WaitFor(() => screen.Image != shown);
 			AssertPixel(screen.Image, 319, 239, 0, 0, frame[76799]);
@@ -229,17 +240,54 @@ namespace Monitor.Tests
 			}
 		}
 
-		[Fact]
-		public void ListenTakesFramesOnTheTypedPort()
+		/// <summary>Today's photo folder as the program names it, emptied.</summary>
+		static string EmptyFolder(string dir)
 		{
-			MainForm form = Open();
-			Find<CheckBox>(form, "cbAdvanced").Checked = true;
-			Find<TextBox>(form, "tbPort").Text = "20005";
-			Find<Button>(form, "btListen").PerformClick();
+			string today = dir + "\\" + DateTime.Now.ToString("yyyy-MM-dd");
+			if (Directory.Exists(today))
+				Directory.Delete(today, true);
+			return today;
+		}
+
+		[Fact]
+		public void ARingSavesAndCountsAVisitorPhotoAndOtherMessagesAreLogged()
+		{
+			string today = EmptyFolder("Visitors");
+			MainForm form = Listen(20004);
+			using (UdpClient camera = new UdpClient())
+			{
+				camera.Send(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 10 }, 5, new IPEndPoint(IPAddress.Loopback, 20004));
+				WaitFor(() => LastLog(form).StartsWith("Visitor(1): "));
+				Assert.Single(Directory.GetFiles(today, "*.jpg"));
+				Assert.Equal("Today's Visitors (1)", Find<LinkLabel>(form, "llTodaysVisitors").Text);
+
+				camera.Send(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 5 }, 5, new IPEndPoint(IPAddress.Loopback, 20004));
+				WaitFor(() => LastLog(form) == "Header: 5");
+				Assert.Single(Directory.GetFiles(today, "*.jpg"));
+			}
+			form.Close();
+		}
+
+		[Fact]
+		public void CaptureSavesTheShownPictureUnderAFreeName()
+		{
+			string today = EmptyFolder("Photos");
+			// Whichever of these seconds the capture falls in, its plain name is taken.
+			Directory.CreateDirectory(today);
+			for (int s = 0; s < 10; s++)
+				File.WriteAllText(Path.Combine(today, DateTime.Now.AddSeconds(s).ToString("HH-mm-ss") + ".jpg"), "");
+			MainForm form = Listen(20005);
 			PictureBox screen = Find<PictureBox>(form, "pbScreen");
 			SendFrame(20005, Enumerable.Repeat((byte)128, 320 * 240).ToArray());
 			WaitFor(() => screen.Image != null);
-			AssertPixel(screen.Image, 5, 5, 128, 128, 128); // through 1/2 Pixel Shift
+
+			Button start = Find<Button>(form, "btStart");
+			start.PerformClick();
+			Find<Button>(form, "btCapture").PerformClick();
+			start.PerformClick();
+			string photo = Directory.GetFiles(today, "*[0].jpg").Single();
+			using (Bitmap saved = new Bitmap(photo))
+				Assert.InRange(saved.GetPixel(160, 120).G, 120, 136);
 			form.Close();
 		}
 	}
