@@ -24,14 +24,19 @@ namespace Monitor.Tests
 			return form;
 		}
 
-		/// <summary>Opens the window and, as Advanced Controls let a user do, listens on a port of the
-		/// test's own: a closed form keeps port 20000 bound, and may be the one that gets its datagrams.</summary>
-		static MainForm Listen(int port)
+		/// <summary>Opens the window with Advanced Controls on and a port of the test's own saved in
+		/// Settings.txt, which it binds as it starts: a closed form keeps port 20000 bound, and may be
+		/// the one that gets its datagrams. Its Listen button is not used for this: pressed at once after
+		/// the window starts, it closes the socket before the receiver waits on it, and under Mono that
+		/// receiver then shows an error.</summary>
+		static MainForm Open(int port)
 		{
 			MainForm form = Open();
 			Find<CheckBox>(form, "cbAdvanced").Checked = true;
 			Find<TextBox>(form, "tbPort").Text = port.ToString();
-			Find<Button>(form, "btListen").PerformClick();
+			form.Close();
+			form = new MainForm();
+			form.Show();
 			return form;
 		}
 
@@ -196,9 +201,9 @@ namespace Monitor.Tests
 		}
 
 		[Fact]
-		public void AFrameSentInChunksToTheListenedPortIsShownAndAChunkPastItsEndIsDropped()
+		public void AFrameSentInChunksIsShownAndAfterListenAChunkPastItsEndIsDropped()
 		{
-			MainForm form = Listen(20003);
+			MainForm form = Open(20003);
 			Find<ComboBox>(form, "cbFilter").SelectedIndex = 0; // No Processing
 			PictureBox screen = Find<PictureBox>(form, "pbScreen");
 			byte[] frame = Enumerable.Range(0, 320 * 240).Select(i => (byte)(i * 7)).ToArray();
@@ -208,12 +213,12 @@ namespace Monitor.Tests
 			AssertPixel(screen.Image, 1, 0, 0, frame[1], 0);
 			AssertPixel(screen.Image, 101, 121, 0, 0, frame[121 * 320 + 101]);
 
+			Find<TextBox>(form, "tbPort").Text = "20006";
+			Find<Button>(form, "btListen").PerformClick();
 			Image shown = screen.Image;
 			using (UdpClient camera = new UdpClient())
-			{
-				SendChunk(camera, 20003, 76000, Enumerable.Repeat((byte)0xEE, 801).ToArray());
-				SendChunk(camera, 20003, 76000, frame.Skip(76000).ToArray());
-			}
+				SendChunk(camera, 20006, 76000, Enumerable.Repeat((byte)0xEE, 801).ToArray());
+			SendFrame(20006, frame);
 			WaitFor(() => screen.Image != shown);
 			AssertPixel(screen.Image, 319, 239, 0, 0, frame[76799]);
 			form.Close();
@@ -253,7 +258,7 @@ namespace Monitor.Tests
 		public void ARingSavesAndCountsAVisitorPhotoAndOtherMessagesAreLogged()
 		{
 			string today = EmptyFolder("Visitors");
-			MainForm form = Listen(20004);
+			MainForm form = Open(20004);
 			using (UdpClient camera = new UdpClient())
 			{
 				camera.Send(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 10 }, 5, new IPEndPoint(IPAddress.Loopback, 20004));
@@ -276,7 +281,7 @@ namespace Monitor.Tests
 			Directory.CreateDirectory(today);
 			for (int s = 0; s < 10; s++)
 				File.WriteAllText(Path.Combine(today, DateTime.Now.AddSeconds(s).ToString("HH-mm-ss") + ".jpg"), "");
-			MainForm form = Listen(20005);
+			MainForm form = Open(20005);
 			PictureBox screen = Find<PictureBox>(form, "pbScreen");
 			SendFrame(20005, Enumerable.Repeat((byte)128, 320 * 240).ToArray());
 			WaitFor(() => screen.Image != null);
