@@ -65,16 +65,18 @@ namespace Monitor
 					// The send text comes last because it can span several lines. If any line
 					// fails to parse, the values read before it are kept and the rest stay at
 					// their defaults.
-					StreamReader reader = File.OpenText(FileName);
-					tbIp.Text = reader.ReadLine();
-					tbPort.Text = reader.ReadLine();
-					Width = int.Parse(reader.ReadLine());
-					Height = int.Parse(reader.ReadLine());
-					pnBottom.Height = int.Parse(reader.ReadLine());
-					lbLog.Width = int.Parse(reader.ReadLine());
-					cbAdvanced.Checked = bool.Parse(reader.ReadLine());
-					tbSend.Text = reader.ReadToEnd();
-					reader.Close();
+					// The file is closed either way, so that SaveSettings can write it on close.
+					using (StreamReader reader = File.OpenText(FileName))
+					{
+						tbIp.Text = reader.ReadLine();
+						tbPort.Text = reader.ReadLine();
+						Width = int.Parse(reader.ReadLine());
+						Height = int.Parse(reader.ReadLine());
+						pnBottom.Height = int.Parse(reader.ReadLine());
+						lbLog.Width = int.Parse(reader.ReadLine());
+						cbAdvanced.Checked = bool.Parse(reader.ReadLine());
+						tbSend.Text = reader.ReadToEnd();
+					}
 				}
 				catch (Exception e)
 				{
@@ -117,6 +119,13 @@ namespace Monitor
 
 		private void SaveImage(string dir)
 		{
+			// bf.Bitmap is filled and the current directory changed on the window's thread only, so a
+			// visitor photo from the receive thread is saved there too.
+			if (InvokeRequired)
+			{
+				Invoke(new Action<string>(SaveImage), dir);
+				return;
+			}
 			// Photos go into one folder per day, which is the same naming TodaysVisitorFolder uses
 			// to count them.
 			dir = dir + "\\" + DateTime.Now.ToString("yyyy-MM-dd");
@@ -126,23 +135,27 @@ namespace Monitor
 
 			Directory.CreateDirectory(dir);
 			// This changes the current directory for the whole process, so it is restored after
-			// saving.
+			// saving, also when saving fails.
 			Directory.SetCurrentDirectory(dir);
-
-			string filename = DateTime.Now.ToString("HH-mm-ss");
-			// A second photo in the same second gets an index, such as 14-03-07[0].jpg and then
-			// 14-03-07[1].jpg.
-			if (File.Exists(filename + ".jpg"))
+			try
 			{
-				int i;
-				for (i = 0;
-					File.Exists(filename + "[" + i + "].jpg");
-					i++);
-				filename = filename + "[" + i + "]";
+				string filename = DateTime.Now.ToString("HH-mm-ss");
+				// A second photo in the same second gets an index, such as 14-03-07[0].jpg and then
+				// 14-03-07[1].jpg.
+				if (File.Exists(filename + ".jpg"))
+				{
+					int i;
+					for (i = 0;
+						File.Exists(filename + "[" + i + "].jpg");
+						i++);
+					filename = filename + "[" + i + "]";
+				}
+				bf.Bitmap.Save(filename + ".jpg", ImageFormat.Jpeg);
 			}
-			bf.Bitmap.Save(filename + ".jpg", ImageFormat.Jpeg);
-
-			Directory.SetCurrentDirectory(current);
+			finally
+			{
+				Directory.SetCurrentDirectory(current);
+			}
 
 			// Update visitor count
 			UpdateTodaysVisitorNumber();
@@ -551,20 +564,21 @@ namespace Monitor
 
 		private void btListen_Click(object sender, System.EventArgs e)
 		{
+			// The old receiver is stopped before its socket is closed: closing the socket under a
+			// receiver that still waits on it makes its ReceiveFrom fail with an error box.
+			if (tdReceive != null)
+				tdReceive.Abort();
 			if (skt != null)
 			{
 				skt.Close();
 			}
 
-			// Closing the old socket above makes the old receiver's ReceiveFrom fail. The new
-			// socket binds the same port that commands are sent to.
+			// The new socket binds the same port that commands are sent to.
 			skt = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			skt.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
 			skt.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, 32768);
 			skt.Bind(new IPEndPoint(IPAddress.Any, int.Parse(tbPort.Text)));
 
-			if (tdReceive != null)
-				tdReceive.Abort();
 			tdReceive = new Thread(new ThreadStart(ReceiveProc));
 			tdReceive.IsBackground = true;
 			tdReceive.Start();
@@ -602,33 +616,38 @@ namespace Monitor
 						// frame.
 						if (off + size == image.Length)
 						{
-							switch (cbFilter.SelectedIndex)
+							// The frame is filtered and shown on the window's thread, where Capture saves
+							// bf.Bitmap too; this thread waits, so image is not refilled meanwhile.
+							Invoke(new MethodInvoker(delegate
 							{
-								case 0:
-									bf.StreamToImage(image);
-									break;
-								case 1:
-									bf.VikFilter(image);
-									break;
-								case 2:
-									bf.HalfShiftFilter(image);
-									break;
-							}
-							// bf.Bitmap is refilled for every frame, so the picture box gets its
-							// own copy. The previous copy is disposed only after it has been
-							// swapped out.
-							Image old = pbScreen.Image;
-							pbScreen.Image = (Image)bf.Bitmap.Clone();
-							if (old != null)
-								old.Dispose();
-							if (running)
-							{
-								SendRequest();
-								// The rate is measured from the previous completed frame. A gap of
-								// 250 ms shows 4.
-								statusBar.Text = "FPS: " + (1000.0 / (DateTime.Now - lasttime).TotalMilliseconds);
-								lasttime = DateTime.Now;
-							}
+								switch (cbFilter.SelectedIndex)
+								{
+									case 0:
+										bf.StreamToImage(image);
+										break;
+									case 1:
+										bf.VikFilter(image);
+										break;
+									case 2:
+										bf.HalfShiftFilter(image);
+										break;
+								}
+								// bf.Bitmap is refilled for every frame, so the picture box gets its
+								// own copy. The previous copy is disposed only after it has been
+								// swapped out.
+								Image old = pbScreen.Image;
+								pbScreen.Image = (Image)bf.Bitmap.Clone();
+								if (old != null)
+									old.Dispose();
+								if (running)
+								{
+									SendRequest();
+									// The rate is measured from the previous completed frame. A gap of
+									// 250 ms shows 4.
+									statusBar.Text = "FPS: " + (1000.0 / (DateTime.Now - lasttime).TotalMilliseconds);
+									lasttime = DateTime.Now;
+								}
+							}));
 						}
 					}
 					else // Control message

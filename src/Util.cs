@@ -34,12 +34,14 @@ namespace Monitor
 			
 			//pattern for removing /**/ comments
             Regex regex = new Regex(@"/\*.*?\*/", RegexOptions.Singleline);
-            // Block comments go first so that a // inside one is dropped with the rest of it.
-            text = regex.Replace(text, "");
+            // Block comments go first so that a // inside one is dropped with the rest of it. Each
+            // comment becomes as many spaces, so that i below is also its place in the box.
+            text = regex.Replace(text, m => new string(' ', m.Length));
 			
 			//pattern for removing // comments
-            regex = new Regex(@"//.*?(?:\n|$)", RegexOptions.Singleline);
-            text = regex.Replace(text, "");
+            // Quoted text is matched too and kept whole, so a // inside it is not a comment.
+            regex = new Regex(@"""[^""]*""|//.*?(?:\n|$)", RegexOptions.Singleline);
+            text = regex.Replace(text, m => m.Value[0] == '"' ? m.Value : new string(' ', m.Length));
 			
 			
 			StringBuilder stringBuilder = new StringBuilder();

@@ -19,6 +19,7 @@ namespace Monitor.Tests
 		static MainForm Open()
 		{
 			File.Delete("Settings.txt");
+			Control.CheckForIllegalCrossThreadCalls = true; // as under a debugger: a control is used on its own thread only
 			MainForm form = new MainForm();
 			form.Show();
 			return form;
@@ -27,8 +28,8 @@ namespace Monitor.Tests
 		/// <summary>Opens the window with Advanced Controls on and a port of the test's own saved in
 		/// Settings.txt, which it binds as it starts: a closed form keeps port 20000 bound, and may be
 		/// the one that gets its datagrams. Its Listen button is not used for this: pressed at once after
-		/// the window starts, it closes the socket before the receiver waits on it, and under Mono that
-		/// receiver then shows an error.</summary>
+		/// the window starts, before the first receiver waits on its socket, it has made that receiver
+		/// show an error under Mono.</summary>
 		static MainForm Open(int port)
 		{
 			MainForm form = Open();

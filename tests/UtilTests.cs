@@ -9,8 +9,10 @@ namespace Monitor.Tests
 		public void Text2BytesReadsHexQuotedTextAndSkipsComments()
 		{
 			TextBox box = new TextBox();
-			box.Text = "4 1\t42\r\n\"Hi\" // 43\n/* 44 // */ 0a 5";
-			Assert.Equal(new byte[] { 0x41, 0x42, 0x48, 0x69, 0x0A }, Util.Text2Bytes(box));
+			box.Text = "4 1\t42\r\n\"Hi\" // 43\n/* 44 // */ 0a \"//\" 5";
+			byte[] bytes = null;
+			MainFormTests.CloseDialogs(() => bytes = Util.Text2Bytes(box));
+			Assert.Equal(new byte[] { 0x41, 0x42, 0x48, 0x69, 0x0A, 0x2F, 0x2F }, bytes);
 		}
 
 		[Fact]
