@@ -564,8 +564,7 @@ namespace Monitor
 
 		private void btListen_Click(object sender, System.EventArgs e)
 		{
-			// The old receiver is stopped before its socket is closed: closing the socket under a
-			// receiver that still waits on it makes its ReceiveFrom fail with an error box.
+			// The old receiver is stopped before its socket is closed, so that it ends quietly.
 			if (tdReceive != null)
 				tdReceive.Abort();
 			if (skt != null)

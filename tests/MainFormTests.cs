@@ -26,10 +26,8 @@ namespace Monitor.Tests
 		}
 
 		/// <summary>Opens the window with Advanced Controls on and a port of the test's own saved in
-		/// Settings.txt, which it binds as it starts: a closed form keeps port 20000 bound, and may be
-		/// the one that gets its datagrams. Its Listen button is not used for this: pressed at once after
-		/// the window starts, before the first receiver waits on its socket, it has made that receiver
-		/// show an error under Mono.</summary>
+		/// Settings.txt, which it binds as it starts, as a restarted program does: a closed form keeps
+		/// port 20000 bound, and may be the one that gets its datagrams.</summary>
 		static MainForm Open(int port)
 		{
 			MainForm form = Open();
