@@ -21,7 +21,7 @@ namespace Monitor
 			SND_FILENAME = 131072
 		}
 		[DllImport("winmm.dll", EntryPoint = "PlaySound", SetLastError = true)]
-		private static extern bool PlaySound(string pszSound, IntPtr hMod, Util.SoundFlags sf);
+		private static extern bool PlaySound(string pszSound, IntPtr hMod, SoundFlags sf);
 		/// <summary>
 		/// Hex digits pair into bytes and quoted text goes in as ASCII; on bad input it selects the
 		/// failing character and returns an empty array.
@@ -60,14 +60,14 @@ namespace Monitor
 					{
 						if (c == '"')
 						{
-							int num = (++i);
+							int end = ++i;
 							// With no closing quote this runs past the end and the catch reports
 							// the error.
-							while (text[num] != '"')
-								num++;
-							bytes = Encoding.ASCII.GetBytes(text.Substring(i, num - i));
+							while (text[end] != '"')
+								end++;
+							bytes = Encoding.ASCII.GetBytes(text.Substring(i, end - i));
 							memoryStream.Write(bytes, 0, bytes.Length);
-							i = num;
+							i = end;
 						}
 						else
 						{
@@ -86,8 +86,7 @@ namespace Monitor
 				MessageBox.Show("Corrupt data at " + i + ": " + ex.Message);
 				tbText.Select(i, 1);
 				tbText.Focus();
-				bytes = new byte[0];
-				return bytes;
+				return new byte[0];
 			}
 			// A single digit left over at the end is dropped.
 			return memoryStream.ToArray();
@@ -115,13 +114,13 @@ namespace Monitor
         }
 		public static void Play(string wav)
 		{
-			if (!System.IO.File.Exists(wav))
+			if (!File.Exists(wav))
 			{
 				MessageBox.Show("Cannot find the audio file: " + wav);
 				return;
 			}
 			// Async, so the alert does not block the UI.
-			Util.PlaySound(wav, IntPtr.Zero, Util.SoundFlags.SND_ASYNC | Util.SoundFlags.SND_FILENAME);
+			PlaySound(wav, IntPtr.Zero, SoundFlags.SND_ASYNC | SoundFlags.SND_FILENAME);
 		}
 	}
 }
