@@ -320,13 +320,11 @@ namespace Monitor
 
 		public unsafe void HalfShiftFilter(byte[] bs)
 		{
-			Point size = PixelSize;
-			if (bs.Length < (long) size.X * size.Y)
+			Point s = PixelSize; // image size
+			if (bs.Length < (long) s.X * s.Y)
 				throw new System.ArgumentException("Byte stream is shorter than the image.", "bs");
 
 			LockBitmap();
-
-			Point s = PixelSize; // image size
 
 			PixelData* p = (PixelData*) pBase;
 			fixed (byte* myBytes = &bs[0])
